@@ -15,7 +15,6 @@ public sealed class MainWindowViewModel : ObservableObject
     private readonly SerialBridgeService bridgeService;
     private readonly SettingsStore settingsStore;
     private readonly OverlayViewModel overlayViewModel;
-    private readonly RelayCommand toggleBridgeCommand;
     private string inputPortName;
     private string outputPortName;
     private int baudRate;
@@ -59,9 +58,8 @@ public sealed class MainWindowViewModel : ObservableObject
         AvailablePorts = [];
         // Only the offered choices; the bound BaudRate itself is not checked against this list.
         BaudRateOptions = [9600, 19200, 38400, 57600, 115200, 230400];
-        toggleBridgeCommand = new RelayCommand(ToggleBridge);
         RefreshPortsCommand = new RelayCommand(RefreshPorts);
-        ToggleBridgeCommand = toggleBridgeCommand;
+        ToggleBridgeCommand = new RelayCommand(ToggleBridge);
 
         // Syncs the overlay unit with the loaded setting before any reading arrives.
         overlayViewModel.UpdateWeightUnit(selectedWeightUnit);
