@@ -39,7 +39,7 @@ public partial class App : Application
 
                 // Reapplies the stored position each time the overlay is shown, since Show alone
                 // may not restore it after a hide.
-                overlayWindow.ActivateDisplayPosition();
+                overlayWindow.ApplyStoredPosition();
                 return;
             }
 

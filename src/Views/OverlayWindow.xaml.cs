@@ -22,7 +22,7 @@ public partial class OverlayWindow : Window
 
     public event EventHandler<(double Left, double Top)>? PositionChanged;
 
-    public void ActivateDisplayPosition()
+    public void ApplyStoredPosition()
     {
         Left = viewModel.Left;
         Top = viewModel.Top;
