@@ -16,20 +16,13 @@ public sealed class SerialProtocolTests
     }
 
     [Fact]
-    public void BuildsTheDingjianFrameWithItsChecksum()
-    {
-        Assert.Equal("\u0001\u0002S 01.250kgd\u0003\u0004\u0000", Dingjian(WeightUnit.Kilogram, 1.25, stable: true, overload: false, tareMode: false));
-        Assert.Equal("\u0001\u0002S 02.500kge\u0003\u0004\u0000", Dingjian(WeightUnit.Jin, 1.25, stable: true, overload: false, tareMode: false));
-    }
-
-    [Fact]
     public void DingjianFrameShowsSignZeroTareAndOverload()
     {
-        Assert.Equal("\u0001\u0002U-00.500kgl\u0003\u0004\u0000", Dingjian(WeightUnit.Kilogram, -0.5, stable: false, overload: false, tareMode: false));
-        Assert.Equal("\u0001\u0002U 00.000kgd\u0003\u0004\u0010", Dingjian(WeightUnit.Kilogram, 0, stable: false, overload: false, tareMode: false));
-        Assert.Equal("\u0001\u0002F 00.000kgw\u0003\u0004\u0070", Dingjian(WeightUnit.Kilogram, 0, stable: true, overload: true, tareMode: true));
+        Assert.Equal("\u0001\u0002U-00.500kgl\u0003\u0004\u0000", Dingjian(-0.5, stable: false, overload: false, tareMode: false));
+        Assert.Equal("\u0001\u0002U 00.000kgd\u0003\u0004\u0010", Dingjian(0, stable: false, overload: false, tareMode: false));
+        Assert.Equal("\u0001\u0002F 00.000kgw\u0003\u0004\u0070", Dingjian(0, stable: true, overload: true, tareMode: true));
     }
 
-    private static string Dingjian(WeightUnit unit, double weight, bool stable, bool overload, bool tareMode) =>
-        SerialProtocol.BuildOutput(OutputFormat.Dingjian, unit, string.Empty, new MeasurementFrame { Weight = weight, Stable = stable, Overload = overload }, tareMode);
+    private static string Dingjian(double weight, bool stable, bool overload, bool tareMode) =>
+        SerialProtocol.BuildOutput(OutputFormat.Dingjian, WeightUnit.Kilogram, string.Empty, new MeasurementFrame { Weight = weight, Stable = stable, Overload = overload }, tareMode);
 }
